@@ -131,7 +131,7 @@ public class InstallerTests : IDisposable {
         using (var form = Open()) {
             Assert.Equal("Discord isn't installed", Cards(form).Single().Title);
         }
-        Resources("Discord", "1.0.9009", true);
+        Resources("Discord", "1.0.999", true);
         Resources("Discord", "1.0.9010", true);
         Directory.CreateDirectory(Path.Combine(Resources("DiscordPTB", "1.0.100", true), "app"));
         File.WriteAllText(Path.Combine(local, "DiscordPTB", "app-1.0.100", "resources", "app", "index.js"), "require('other')");
@@ -171,7 +171,7 @@ public class InstallerTests : IDisposable {
                 Assert.True(File.Exists(Core.MainJs));
             }
         } finally {
-            Core.CloseDiscord(inst);
+            foreach (var process in Process.GetProcessesByName("Discord")) process.Kill();
         }
     }
 
