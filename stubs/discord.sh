@@ -10,7 +10,7 @@ mkdir -p "$app/resources"
 echo "stand-in for Discord's app.asar" > "$app/resources/app.asar"
 echo 'int main(void) { for (;;) pause(); }' | gcc -include unistd.h -x c -o "$app/Discord.exe" -
 # Update.exe stays as Discord.exe's parent instead of exec'ing it: Mono doesn't find a process it
-# started itself by its plain name, and it reaps the client when it is killed.
+# started itself by its plain name, and this shell reaps the client when it is killed.
 cat > "$root/Update.exe" <<'SCRIPT'
 #!/bin/sh
 [ "$1" = "--processStart" ] || exit 1
