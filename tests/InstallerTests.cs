@@ -16,6 +16,7 @@ using Xunit;
 
 public class InstallerTests : IDisposable {
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    static readonly string Exe = Path.Combine(Bin, "Larpcord.exe");
     readonly string root = Path.Combine(Path.GetTempPath(), "larpcord-test-" + Guid.NewGuid().ToString("N"));
     readonly string local;
     Process server;
@@ -119,7 +120,7 @@ public class InstallerTests : IDisposable {
     [Fact]
     public void ScreenshotIsThePngOfTheWindow() {
         string png = Path.Combine(root, "shot.png");
-        Assert.Equal(0, Run(Path.Combine(Bin, "Larpcord.exe"), "--screenshot", png));
+        Assert.Equal(0, Run(Exe, "--screenshot", png));
         using (var image = Image.FromFile(png))
         using (var form = Open()) {
             Assert.Equal(form.Size, image.Size);
@@ -199,20 +200,20 @@ public class InstallerTests : IDisposable {
     [Fact]
     public void HeadlessInstallAndUninstall() {
         string resources = Resources("Discord", "1.0.9001", true), payload = Path.Combine(root, "payload");
-        Assert.Equal(0, Run(Path.Combine(Bin, "Larpcord.exe"), "--test", resources, payload));
+        Assert.Equal(0, Run(Exe, "--test", resources, payload));
         Assert.Equal("0.1.0", File.ReadAllText(Path.Combine(payload, "installed-version.txt")));
-        Assert.Equal(0, Run(Path.Combine(Bin, "Larpcord.exe"), "--test-uninstall", resources));
+        Assert.Equal(0, Run(Exe, "--test-uninstall", resources));
         Assert.True(File.Exists(Path.Combine(resources, "app.asar")));
     }
 
     [Fact]
     public void UpdateCheckTellsOfANewerReleaseOnly() {
-        string exe = Path.Combine(Bin, "Larpcord.exe"), found = Path.Combine(root, "latest.txt");
-        Assert.Equal(0, Run(exe, "--test-latest", found));
+        string found = Path.Combine(root, "latest.txt");
+        Assert.Equal(0, Run(Exe, "--test-latest", found));
         Assert.Equal("none", File.ReadAllText(found));
 
         string url = Serve("0.2.0 URL/Larpcord-0.2.0.exe", new byte[] { 1 });
-        Run(exe, "--test-latest", found);
+        Run(Exe, "--test-latest", found);
         Assert.Equal("0.2.0 " + url + "Larpcord-0.2.0.exe", File.ReadAllText(found));
         using (var form = Open()) {
             WaitFor(() => Cards(form).Any(card => card.Title == "Larpcord 0.2.0 is out"));
@@ -220,22 +221,22 @@ public class InstallerTests : IDisposable {
         }
 
         File.WriteAllText(Path.Combine(root, "server", "latest"), "0.1.0 " + url + "Larpcord-0.2.0.exe\n");
-        Run(exe, "--test-latest", found);
+        Run(Exe, "--test-latest", found);
         Assert.Equal("none", File.ReadAllText(found));
     }
 
     [Fact]
     public void SelfUpdateDownloadsTheNewerInstaller() {
-        string dir = Path.Combine(root, "app"), result = Path.Combine(root, "result.txt");
+        string dir = Path.Combine(root, "app"), copy = Path.Combine(dir, "Larpcord.exe"), result = Path.Combine(root, "result.txt");
         Directory.CreateDirectory(dir);
-        File.Copy(Path.Combine(Bin, "Larpcord.exe"), Path.Combine(dir, "Larpcord.exe"));
+        File.Copy(Exe, copy);
         string url = Serve("0.2.0 URL/Larpcord-0.2.0.exe", new byte[] { 7, 8, 9 });
-        Assert.Equal(0, Run(Path.Combine(dir, "Larpcord.exe"), "--test-selfupdate", result));
+        Assert.Equal(0, Run(copy, "--test-selfupdate", result));
         Assert.Equal("updated", File.ReadAllText(result));
         Assert.Equal(new byte[] { 7, 8, 9 }, File.ReadAllBytes(Path.Combine(dir, "Larpcord-0.2.0.exe")));
 
         File.WriteAllText(Path.Combine(root, "server", "latest"), "0.1.0 " + url + "Larpcord-0.2.0.exe\n");
-        Run(Path.Combine(dir, "Larpcord.exe"), "--test-selfupdate", result);
+        Run(copy, "--test-selfupdate", result);
         Assert.Equal("current", File.ReadAllText(result));
     }
 
