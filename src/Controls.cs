@@ -41,7 +41,7 @@ class Hero : Control {
    private static void Fade(Graphics g,int width,int y0,int y1,int from,int to){var mode=g.SmoothingMode;g.SmoothingMode=SmoothingMode.None;for(int y=y0;y<y1;y++){float t=(y-y0+.5f)/(y1-y0);t=t*t*(3-2*t);int a=(int)Math.Round(from+(to-from)*t);if(a<=0)continue;using(var b=new SolidBrush(Color.FromArgb(Math.Min(255,a),Ui.Background)))g.FillRectangle(b,0,y,width,1);}g.SmoothingMode=mode;}
 }
 class Card : Panel {
-   public string Title="",Subtitle="",Status="";public string Icon;public Color StatusColor=Ui.Muted;public Color Fill=Ui.CardColor;private bool hover;
+   public string Title="",Subtitle="",Status="";public string Icon;public Color StatusColor=Ui.Muted;public Color Fill{get{return fill;}set{fill=value;BackColor=hover&&value==Ui.CardColor?Ui.CardHover:value;}}private Color fill=Ui.CardColor;private bool hover;
    public Card(){SetStyle(ControlStyles.UserPaint|ControlStyles.ResizeRedraw|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);BackColor=Fill;}
    /// <summary>
    /// Moving onto a child raises MouseLeave here, so hover only clears once the cursor is really
@@ -76,6 +76,7 @@ class Progress : Control {
    /// Either value restarts the sweep at offset 0, with the segment fully off the left edge.
    /// </summary>
    public bool Running{get{return timer.Enabled;}set{Visible=value;timer.Enabled=value;offset=0;}}
+   protected override void Dispose(bool disposing){if(disposing)timer.Dispose();base.Dispose(disposing);}
    /// <summary>
    /// The 35%-wide segment starts at (offset-0.35)*Width, so at offset 0 it ends at the left edge
    /// and at 1.6 it starts 1.25 widths in, entering and leaving fully. It is clipped to the track

@@ -409,12 +409,14 @@ class InstallerForm : Form {
             try { if (install || closed) Core.StartDiscord(inst); } catch {}
 
             // Work runs on a background thread; every UI change is marshalled back through
-            // BeginInvoke.
-            BeginInvoke((Action)delegate {
-                busy = false;
-                progress.Running = false;
-                Reload(done, color);
-            });
+            // BeginInvoke. A window closed meanwhile has nothing left to show.
+            try {
+                BeginInvoke((Action)delegate {
+                    busy = false;
+                    progress.Running = false;
+                    Reload(done, color);
+                });
+            } catch (InvalidOperationException) {}
         }) { IsBackground = true }.Start();
     }
 

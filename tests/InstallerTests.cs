@@ -219,6 +219,12 @@ public class InstallerTests : IDisposable {
             WaitFor(() => Cards(form).Any(card => card.Title == "Larpcord 0.2.0 is out"));
             Assert.NotNull(Button(CardOf(form, "Larpcord 0.2.0 is out"), "Download"));
         }
+        // A card given its own fill, as the banner is, paints with it.
+        using (var card = new Card { Fill = Color.FromArgb(34, 37, 70), Size = new Size(200, 80) })
+        using (var bitmap = new Bitmap(200, 80)) {
+            card.DrawToBitmap(bitmap, new Rectangle(0, 0, 200, 80));
+            Assert.Equal(card.Fill.ToArgb(), bitmap.GetPixel(180, 40).ToArgb());
+        }
 
         File.WriteAllText(Path.Combine(root, "server", "latest"), "0.1.0 " + url + "Larpcord-0.2.0.exe\n");
         Run(Exe, "--test-latest", found);
