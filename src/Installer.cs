@@ -157,7 +157,7 @@ class InstallerForm : Form {
         DoubleBuffered = true;
         ClientSize = Ui.Z(WindowWidth, 580);
 
-        var hero = new Hero { Location = Point.Empty, Size = Ui.Z(620, HeroHeight) };
+        var hero = new Hero { Location = Point.Empty, Size = Ui.Z(WindowWidth, HeroHeight) };
         hero.MouseDown += delegate(object sender, MouseEventArgs e) {
             if (e.Button == MouseButtons.Left) {
                 ReleaseCapture();
