@@ -299,8 +299,7 @@ class InstallerForm : Form {
     static bool NeedsUpdate(DiscordInstall inst) {
         // A Larpcord install with no readable version is always treated as out of date.
         if (Core.InstalledVersion(inst, null) == null) return true;
-        string stamp = Core.InstalledBuild(null);
-        return stamp != Core.TargetBuild();
+        return Core.InstalledBuild(null) != Core.TargetBuild();
     }
 
     Card BuildUpdateBanner(KeyValuePair<string, string> update) {
